@@ -1,0 +1,85 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+
+namespace Valrator.CountTime.Service
+{
+	public class UserInfo
+	{
+		class UserSessionCollection : KeyedCollection<DateTime, UserSession>
+		{
+			protected override DateTime GetKeyForItem(UserSession item)
+			{
+				return item.LogonTime;
+			}
+		}
+
+		private string _name;
+		private UserSessionCollection _sessions = new UserSessionCollection();
+
+		public UserInfo(string name)
+		{
+			_name = name;
+		}
+
+		public string Name
+		{
+			get { return _name; }
+		}
+
+		public UserSession Logon(LogReason logReason)
+		{
+			return Logon(logReason, DateTime.Now);
+		}
+
+		public UserSession Logon(LogReason logReason, DateTime logonTime)
+		{
+			UserSession session = new UserSession(logonTime, logReason);
+			_sessions.Add(session);
+			return session;
+		}
+
+		public void AddSession(UserSession session)
+		{
+			_sessions.Add(session);
+		}
+
+		public TimeSpan GetLoggedTime(DateTime start, DateTime end)
+		{
+			TimeSpan total = TimeSpan.Zero;
+			foreach (UserSession session in _sessions)
+			{
+				if ((session.LogoffTime >= start) && (session.LogonTime <= end))
+				{
+					DateTime sessionStart;
+					if (session.LogonTime > start)
+						sessionStart = session.LogonTime;
+					else
+						sessionStart = start;
+
+					DateTime sessionEnd;
+					if (session.LogoffTime < end)
+						sessionEnd = session.LogoffTime;
+					else
+						sessionEnd = end;
+
+					TimeSpan sessionInterval = sessionEnd - sessionStart;
+					if (sessionInterval > TimeSpan.Zero)
+						total += sessionInterval;
+				}
+			}
+			return total;
+		}
+
+		public List<UserSession> GetSessions(DateTime start, DateTime end)
+		{
+			List<UserSession> sessions = new List<UserSession>();
+			foreach (UserSession session in _sessions)
+			{
+				if ((session.LogoffTime >= start) && (session.LogonTime <= end))
+					sessions.Add(session);
+			}
+			return sessions;
+		}
+	}
+}
