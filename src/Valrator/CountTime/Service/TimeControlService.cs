@@ -85,6 +85,8 @@ namespace Valrator.CountTime.Service
             SensLogon.Logoff -= new SensLogonEventHandler(LogoffHandler);
             SensLogon.StartScreenSaver -= new SensLogonEventHandler(StartScreenSaverHandler);
             SensLogon.StopScreenSaver -= new SensLogonEventHandler(StopScreenSaverHandler);
+            SensLogon.DisplayLock -= new SensLogonEventHandler(LockHandler);
+            SensLogon.DisplayUnlock -= new SensLogonEventHandler(UnlockHandler);
             // Shutdown server
             _server.Shutdown();
         }

@@ -1,21 +1,12 @@
 using System;
 using System.Collections.Generic;
-using System.Collections.ObjectModel;
 
 namespace Valrator.CountTime.Service
 {
 	public class UserInfo
 	{
-		class UserSessionCollection : KeyedCollection<DateTime, UserSession>
-		{
-			protected override DateTime GetKeyForItem(UserSession item)
-			{
-				return item.LogonTime;
-			}
-		}
-
 		private string _name;
-		private UserSessionCollection _sessions = new UserSessionCollection();
+		private List<UserSession> _sessions = new List<UserSession>();
 
 		public UserInfo(string name)
 		{
@@ -79,6 +70,7 @@ namespace Valrator.CountTime.Service
 				if ((session.LogoffTime >= start) && (session.LogonTime <= end))
 					sessions.Add(session);
 			}
+			sessions.Sort();
 			return sessions;
 		}
 	}
