@@ -27,6 +27,7 @@ namespace CountTimeService.Tests
             {
                 Assert.IsType<ResponseUserList>(Server.Ask(new RequestUserList()));
                 Assert.Contains("Server starting", File.ReadAllText(Server.LogFile));
+                Assert.Throws<SocketException>(() => new TcpClient("127.0.0.2", 7901));
             }
             finally
             {

@@ -107,11 +107,14 @@ namespace Valrator.CountTime.Service
 		public void Sleep()
 		{
 			Log("Sleep");
-			foreach (UserSession session in _openSessions.Values)
-				session.Logoff(DateTime.Now, LogReason.Sleep);
-			_openSessions.Clear();
+			lock (_data)
+			{
+				foreach (UserSession session in _openSessions.Values)
+					session.Logoff(DateTime.Now, LogReason.Sleep);
+				_openSessions.Clear();
 
-			SaveData();
+				SaveData();
+			}
 		}
 
 		public void Resume()
@@ -147,6 +150,7 @@ namespace Valrator.CountTime.Service
 							_tcpThread.Join(TimeSpan.FromSeconds(30));
 						}
 					}
+					shutdownTcpClient.Close();
 				}
 				SaveData();
 				Log("Server stopped");
@@ -192,7 +196,7 @@ namespace Valrator.CountTime.Service
 		{
 			try
 			{
-				_tcpListener = new TcpListener(IPAddress.Any, 7901);
+				_tcpListener = new TcpListener(IPAddress.Loopback, 7901);
 				_tcpListener.Start();
 
 				try
