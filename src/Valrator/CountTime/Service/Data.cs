@@ -46,12 +46,12 @@ namespace Valrator.CountTime.Service
                     data.RegEmail = reader.ReadString();
                     data.RegKey = reader.ReadString();
                 }
-                int c1 = reader.ReadInt32(); // user count
-                for (int i1 = 0; i1 < c1; i1++)
+                int userCount = reader.ReadInt32();
+                for (int i = 0; i < userCount; i++)
                 {
                     UserInfo user = data.GetUserInfo(reader.ReadString(), true);
-                    int c2 = reader.ReadInt32();
-                    for (int i2 = 0; i2 < c2; i2++)
+                    int sessionCount = reader.ReadInt32();
+                    for (int j = 0; j < sessionCount; j++)
                     {
                         UserSession userSession = new UserSession(ReadDateTime(reader), (LogReason)reader.ReadInt32());
                         userSession.Logoff(ReadDateTime(reader), (LogReason)reader.ReadInt32());
